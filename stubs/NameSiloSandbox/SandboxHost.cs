@@ -16,7 +16,7 @@ public static class SandboxHost
 
         X509Certificate2 certificate = CreateCertificate();
         // The public PEM is what a client trusts: the example through SSL_CERT_FILE, the tests directly.
-        File.WriteAllText(Path.GetFullPath(settings.CertificateFile, Environment.CurrentDirectory), certificate.ExportCertificatePem());
+        File.WriteAllText(settings.CertificateFile, certificate.ExportCertificatePem());
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         builder.Services.AddSingleton(new SandboxAccount(settings, TimeProvider.System));
 

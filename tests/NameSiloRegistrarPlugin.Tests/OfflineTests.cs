@@ -115,7 +115,7 @@ public sealed class OfflineTests
             };
         });
         ListLogger logger = new();
-        NameSiloRegistrarPlugin plugin = Plugins.Create(new TestTransport(handler), TimeSpan.FromMilliseconds(300), logger);
+        NameSiloRegistrarPlugin plugin = Plugins.Create(new TestTransport(handler), TimeSpan.FromSeconds(1), logger);
 
         PanelConnectionTestResult result = await plugin.TestConnectionAsync(
             new(new(Key, "https://127.0.0.1:5443/api", true)), default);
