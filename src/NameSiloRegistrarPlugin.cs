@@ -329,9 +329,9 @@ public sealed class NameSiloRegistrarPlugin
                 return PanelConnectionTestResult.Connected();
 
             Logger.LogWarning("NameSilo connection test refused with code {Code}", reply.Code);
-            // A reply that arrived but was not a success is reported as Unreachable rather than as
-            // a credential failure; only the reply's code is logged.
-            return PanelConnectionTestResult.Failed(Unreachable);
+            // The API answered, so it was reached; a refused balance call means the key was refused.
+            // Only the reply's code is logged.
+            return PanelConnectionTestResult.Failed(InvalidCredentials);
         }
         catch (Exception ex)
             when (ex is PluginHttpException or NameSiloApiException)

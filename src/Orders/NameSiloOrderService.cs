@@ -29,6 +29,11 @@ internal sealed class NameSiloOrderService
     /// as a normal offer.
     /// </summary>
     private const int PremiumFlag = 1;
+    /// <summary>
+    /// Words of a transfer status that mean the transfer ended without the domain moving, so it is
+    /// no longer under way.
+    /// </summary>
+    private static readonly string[] EndedTransferWords = ["fail", "reject", "cancel"];
 
     private readonly NameSiloClient _client;
     private readonly NameSiloDomainLookup _lookup;
@@ -354,12 +359,15 @@ internal sealed class NameSiloOrderService
             return new RegistrarOrder(domain, registered.ExpiresAt, WasTransfer: false);
         }
 
-        // This is reached only when the domain is not in the account. Any successful status reply
-        // counts as a transfer, whatever state it reports.
+        // This is reached only when the domain is not in the account. A successful status reply
+        // counts as a transfer unless its status says that transfer failed, was rejected or was
+        // cancelled: then a new order must be sent, not reported as already under way.
         var transfer = await _client.SendAsync(connection, "checkTransferStatus",
             [new("domain", domain)], ct);
+        var status = NameSiloJson.Text(transfer.Body, "status") ?? string.Empty;
 
         return transfer.IsSuccess
+            && !EndedTransferWords.Any(word => status.Contains(word, StringComparison.OrdinalIgnoreCase))
             ? new RegistrarOrder(domain, default, WasTransfer: true)
             : null;
     }

@@ -16,7 +16,6 @@ public enum PanelConnectionOutcome
 {
     Connected,
     InvalidCredentials,
-    Unreachable,
     TimedOut,
 }
 

@@ -24,6 +24,7 @@ public sealed class SandboxAccount
     private const int Refused = 261;
     private const string OwnRegistrar = "NameSilo, LLC";
     private const string Base64Prefix = "base64:";
+    private const string Pending = "Pending";
 
     /// <summary>The roles a domain names a contact for, spelt as contactDomainAssociate reads them.</summary>
     private static readonly string[] Roles = ["registrant", "administrative", "technical", "billing"];
@@ -44,7 +45,8 @@ public sealed class SandboxAccount
     private readonly Lock _gate = new();
     private readonly Dictionary<string, Domain> _domains = new(StringComparer.Ordinal);
     private readonly Dictionary<string, JsonObject> _contacts = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _transfers = new(StringComparer.Ordinal);
+    /// <summary>Each transfer ordered, by domain, with the status checkTransferStatus reports.</summary>
+    private readonly Dictionary<string, string> _transfers = new(StringComparer.Ordinal);
     private int _lastId;
 
     public SandboxAccount(SandboxSettings settings, TimeProvider time)
@@ -192,16 +194,19 @@ public sealed class SandboxAccount
             }
         }
 
-        // Only a domain held elsewhere, asked for with its own code and not already moving, starts.
-        RefuseIf(_transfers.Contains(name) || !_settings.RegisteredElsewhere.TryGetValue(name, out ForeignDomain? foreign)
+        // Only a domain held elsewhere, asked for with its own code and not already moving, starts;
+        // one whose earlier transfer was rejected can be ordered again. A registrar that rejects
+        // transfers does so at once here, where a real one takes days.
+        ForeignDomain? foreign = _settings.RegisteredElsewhere.GetValueOrDefault(name);
+        RefuseIf(_transfers.GetValueOrDefault(name) == Pending || foreign is null
             || !string.Equals(foreign.EppCode, auth, StringComparison.Ordinal), Refused, "The transfer was refused");
-        _transfers.Add(name);
+        _transfers[name] = foreign!.RejectsTransfer ? "Transfer Rejected" : Pending;
     }
 
     private void CheckTransferStatus(Query query, JsonObject reply)
     {
-        RefuseIf(!_transfers.Contains(query.Domain), Refused, "No transfer is under way for this domain");
-        reply["status"] = "Pending";
+        RefuseIf(!_transfers.TryGetValue(query.Domain, out string? status), Refused, "No transfer was ordered for this domain");
+        reply["status"] = status;
     }
 
     private void RenewDomain(Query query, JsonObject reply)
@@ -340,7 +345,7 @@ public sealed class SandboxAccount
             return Standing.Invalid;
         }
 
-        return _domains.ContainsKey(name) || _settings.RegisteredElsewhere.ContainsKey(name) || _transfers.Contains(name)
+        return _domains.ContainsKey(name) || _settings.RegisteredElsewhere.ContainsKey(name) || _transfers.ContainsKey(name)
             ? Standing.Taken
             : Standing.Free;
     }

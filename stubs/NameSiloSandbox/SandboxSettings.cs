@@ -14,7 +14,7 @@ public sealed class SandboxSettings
     /// <summary>The price sheet by TLD; a name whose TLD is not here is invalid.</summary>
     public Dictionary<string, TldPrice> Prices { get; set; } = [];
 
-    /// <summary>Domains held at other registrars: taken, and transferable with their EPP code.</summary>
+    /// <summary>Domains held at other registrars: taken, and transferable with their EPP code unless their registrar rejects it.</summary>
     public Dictionary<string, ForeignDomain> RegisteredElsewhere { get; set; } = [];
 
     /// <summary>Premium names that can be registered, with their price.</summary>
@@ -23,4 +23,4 @@ public sealed class SandboxSettings
 
 public sealed record TldPrice(decimal Registration, decimal Transfer, decimal Renew);
 
-public sealed record ForeignDomain(string Registrar, DateOnly Created, DateOnly Expires, string EppCode);
+public sealed record ForeignDomain(string Registrar, DateOnly Created, DateOnly Expires, string EppCode, bool RejectsTransfer = false);

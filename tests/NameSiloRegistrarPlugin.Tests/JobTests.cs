@@ -19,7 +19,7 @@ public sealed class JobTests(SandboxFixture sandbox) : IClassFixture<SandboxFixt
     public async Task Job01_TestConnection()
     {
         Assert.Equal(PanelConnectionOutcome.Connected, (await _plugin.TestConnectionAsync(new(_connection), default)).Outcome);
-        Assert.Equal(PanelConnectionOutcome.Unreachable,
+        Assert.Equal(PanelConnectionOutcome.InvalidCredentials,
             (await _plugin.TestConnectionAsync(new(_connection with { ApiKey = "wrong-key" }), default)).Outcome);
     }
 
@@ -80,11 +80,16 @@ public sealed class JobTests(SandboxFixture sandbox) : IClassFixture<SandboxFixt
         var started = await _plugin.TransferAsync(transfer with { EppCode = "Epp#Code-42" }, default);
         var again = await _plugin.TransferAsync(transfer with { EppCode = "Epp#Code-42" }, default);
         var active = await _plugin.CheckDomainActiveAsync(new(_connection, new("taken.com")), default);
+        // The registrar holding held.org rejects each transfer: an ended transfer is ordered anew.
+        var rejected = await _plugin.TransferAsync(transfer with { DomainName = "held.org", EppCode = "hold-9" }, default);
+        var reordered = await _plugin.TransferAsync(transfer with { DomainName = "held.org", EppCode = "hold-9" }, default);
+        var rejectedActive = await _plugin.CheckDomainActiveAsync(new(_connection, new("held.org")), default);
 
         Assert.Equal((Refused, RegistrarRefusalReason.TransferRefused), (wrongCode.Outcome, wrongCode.Reason));
         Assert.Equal((Completed, true), (started.Outcome, started.Value!.WasTransfer));
         Assert.Equal((AlreadyDone, true), (again.Outcome, again.Value!.WasTransfer));
         Assert.Equal((Completed, true), (active.Outcome, active.Value!.WasTransfer));
+        Assert.Equal((Completed, Completed, NotFound), (rejected.Outcome, reordered.Outcome, rejectedActive.Outcome));
     }
 
     /// <summary>Also the renewal's already-done rule: an account expiry that already covers the term renews nothing.</summary>

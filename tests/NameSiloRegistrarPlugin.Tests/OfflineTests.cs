@@ -76,14 +76,14 @@ public sealed class OfflineTests
 
     /// <summary>
     /// The client's error paths as the connection test reports them: a transport or reply fault is
-    /// TimedOut, a refusal code is Unreachable, and no key reaches the log.
+    /// TimedOut, a refusal code is InvalidCredentials, and no key reaches the log.
     /// </summary>
     [Theory]
     [InlineData("status500", PanelConnectionOutcome.TimedOut)]
     [InlineData("not-a-reply", PanelConnectionOutcome.TimedOut)]
     [InlineData("other-origin", PanelConnectionOutcome.TimedOut)]
     [InlineData("too-slow", PanelConnectionOutcome.TimedOut)]
-    [InlineData("refused", PanelConnectionOutcome.Unreachable)]
+    [InlineData("refused", PanelConnectionOutcome.InvalidCredentials)]
     [InlineData("success", PanelConnectionOutcome.Connected)]
     public async Task ConnectionTestReportsEachFault(string answer, PanelConnectionOutcome expected)
     {
