@@ -6,6 +6,7 @@ using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Registrar;
 using Hostpanel.Sdk.Plugins.Results;
 using Renrelia.Hostpanel.Plugins.NameSilo.Api;
+using Renrelia.Hostpanel.Plugins.NameSilo.Configuration;
 using Renrelia.Hostpanel.Plugins.NameSilo.Contacts;
 using Renrelia.Hostpanel.Plugins.NameSilo.Dns;
 using Renrelia.Hostpanel.Plugins.NameSilo.Domains;
@@ -52,7 +53,7 @@ public sealed class NameSiloRegistrarPlugin
         TimeProvider timeProvider,
         NameSiloClientOptions options
     )
-        : base("namesilo", configuration, logger)
+        : base(NameSiloDefaults.PluginId, configuration, logger)
     {
         // These three are checked before any unit is built, so a null fails at construction rather
         // than on the first request. The configuration and logger are handed to the base

@@ -80,11 +80,11 @@ internal sealed class NameSiloDomainService
     public Task<OperationResult<RegistrarRefusalReason>> SetRegistrarLockAsync(
         RegistrarFlagContext context, CancellationToken ct)
     {
-        // The number is the reply code that ToggleAsync reads as "already in that state" for this
+        // The reply code is the one that ToggleAsync reads as "already in that state" for this
         // operation.
         return context.Enabled
-            ? ToggleAsync(context, "domainLock", 252, ct)
-            : ToggleAsync(context, "domainUnlock", 253, ct);
+            ? ToggleAsync(context, "domainLock", NameSiloReplyCodes.AlreadyLocked, ct)
+            : ToggleAsync(context, "domainUnlock", NameSiloReplyCodes.AlreadyUnlocked, ct);
     }
 
     /// <summary>Lets NameSilo renew the domain from the account balance when it nears expiry.</summary>
@@ -92,8 +92,8 @@ internal sealed class NameSiloDomainService
         RegistrarFlagContext context, CancellationToken ct)
     {
         return context.Enabled
-            ? ToggleAsync(context, "addAutoRenewal", 250, ct)
-            : ToggleAsync(context, "removeAutoRenewal", 251, ct);
+            ? ToggleAsync(context, "addAutoRenewal", NameSiloReplyCodes.AutoRenewAlreadyOn, ct)
+            : ToggleAsync(context, "removeAutoRenewal", NameSiloReplyCodes.AutoRenewAlreadyOff, ct);
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ internal sealed class NameSiloDomainService
         // refused, is returned unchanged and no code is requested.
         var unlocked = await ToggleAsync(
             new RegistrarFlagContext(context.Connection, context.Domain, Enabled: false),
-            "domainUnlock", 253, ct);
+            "domainUnlock", NameSiloReplyCodes.AlreadyUnlocked, ct);
         if (unlocked.Outcome is not (PanelOperationOutcome.Completed or PanelOperationOutcome.AlreadyDone))
         {
             return unlocked;

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.NameSilo.Api;
+using Renrelia.Hostpanel.Plugins.NameSilo.Configuration;
 using Renrelia.Hostpanel.Plugins.NameSilo.Contacts;
 using Renrelia.Hostpanel.Plugins.NameSilo.Domains;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -102,7 +103,7 @@ internal sealed class NameSiloOrderService
             // the result.
             prices.Add(new RegistrarTldPricing(
                 tld.Name.ToLowerInvariant(),
-                "USD",
+                NameSiloDefaults.PriceCurrency,
                 new Dictionary<int, decimal> { [MinYears] = registration },
                 new Dictionary<int, decimal> { [MinYears] = transfer },
                 new Dictionary<int, decimal> { [MinYears] = renewal }));
@@ -400,7 +401,7 @@ internal sealed class NameSiloOrderService
             {
                 Reason = premium ? RegistrarAvailabilityReason.PremiumDomain : null,
                 PremiumPrice = premium && price is { } amount
-                    ? new RegistrarPremiumPrice("USD", amount, Renewal: null)
+                    ? new RegistrarPremiumPrice(NameSiloDefaults.PriceCurrency, amount, Renewal: null)
                     : null,
             };
         }
@@ -443,7 +444,7 @@ internal sealed class NameSiloOrderService
     /// <summary>Records an order that was placed with a code other than the plain success code.</summary>
     private void LogDefaultsUsed(string operation, int code)
     {
-        if (code != 300)
+        if (code != NameSiloReplyCodes.Success)
         {
             _logger.LogWarning(
                 "NameSilo {Operation} placed the order with account defaults, code {Code}",
