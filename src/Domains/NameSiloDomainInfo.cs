@@ -18,7 +18,7 @@ internal sealed record NameSiloDomainInfo(
     bool? Locked,
     bool? Private,
     bool? AutoRenew,
-    IReadOnlyList<string>? Nameservers,
+    IReadOnlyList<string> Nameservers,
     string? RegistrantContactId)
 {
     /// <summary>

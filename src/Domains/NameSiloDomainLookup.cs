@@ -23,7 +23,7 @@ internal sealed class NameSiloDomainLookup
     {
         // Any unsuccessful reply, whatever its code, is read as the account not holding the
         // domain.
-        var reply = await _client.SendAsync(connection, "getDomainInfo", [new KeyValuePair<string, string?>("domain", domain)], ct);
+        var reply = await _client.SendAsync(connection, "getDomainInfo", [new KeyValuePair<string, string>("domain", domain)], ct);
         return reply.IsSuccess ? NameSiloDomainInfo.From(reply.Body) : null;
     }
 }

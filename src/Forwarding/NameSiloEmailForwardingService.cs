@@ -92,9 +92,9 @@ internal sealed class NameSiloEmailForwardingService
             context.Connection,
             "configureEmailForward",
             [
-                new KeyValuePair<string, string?>("domain", domain),
-                new KeyValuePair<string, string?>("email", local),
-                new KeyValuePair<string, string?>("forward1", destination),
+                new KeyValuePair<string, string>("domain", domain),
+                new KeyValuePair<string, string>("email", local),
+                new KeyValuePair<string, string>("forward1", destination),
             ],
             ct);
 
@@ -136,8 +136,8 @@ internal sealed class NameSiloEmailForwardingService
             context.Connection,
             "deleteEmailForward",
             [
-                new KeyValuePair<string, string?>("domain", domain),
-                new KeyValuePair<string, string?>("email", local),
+                new KeyValuePair<string, string>("domain", domain),
+                new KeyValuePair<string, string>("email", local),
             ],
             ct);
 
@@ -154,7 +154,7 @@ internal sealed class NameSiloEmailForwardingService
     private async Task<(IReadOnlyDictionary<string, IReadOnlyList<string>>? Rules, OperationResult<RegistrarRefusalReason> Answer)>
         ListAsync(RegistrarConnection connection, string domain, CancellationToken ct)
     {
-        var reply = await _client.SendAsync(connection, "listEmailForwards", [new KeyValuePair<string, string?>("domain", domain)], ct);
+        var reply = await _client.SendAsync(connection, "listEmailForwards", [new KeyValuePair<string, string>("domain", domain)], ct);
         if (!reply.IsSuccess)
         {
             _logger.LogWarning("NameSilo {Operation} refused with code {Code}", "listEmailForwards", reply.Code);

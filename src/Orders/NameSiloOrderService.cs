@@ -369,7 +369,7 @@ internal sealed class NameSiloOrderService
 
         return transfer.IsSuccess
             && !EndedTransferWords.Any(word => status.Contains(word, StringComparison.OrdinalIgnoreCase))
-            ? new RegistrarOrder(domain, default, WasTransfer: true)
+            ? new RegistrarOrder(domain, ExpiresAt: null, WasTransfer: true)
             : null;
     }
 
